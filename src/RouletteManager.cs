@@ -958,21 +958,24 @@ namespace CyberGrindRoulette
             SavedCubeHeights.Clear();
 
             DecayOrder.Clear();
+            Dictionary<Vector2Int, float> noise = new Dictionary<Vector2Int, float>();
             for (int x = 0; x < 16; x++)
             {
                 for (int z = 0; z < 16; z++)
                 {
                     DecayOrder.Add(new Vector2Int(x, z));
+                    noise[new Vector2Int(x, z)] = UnityEngine.Random.Range(-0.45f, 0.45f);
                 }
             }
 
-            // Order is distance from the grid centre (7.5, 7.5) plus up to ±0.45 noise, so tiles
-            // at similar distance fall in varying order. Example: (7,7) is about 0.71 from centre
-            // and goes early, while corner (0,0) is about 10.6 and goes last.
+            // Order is distance from the grid centre (7.5, 7.5) plus up to ±0.45 noise, drawn once
+            // per tile so the comparison stays consistent, so tiles at similar distance fall in
+            // varying order. Example: (7,7) is about 0.71 from centre and goes early, while corner
+            // (0,0) is about 10.6 and goes last.
             DecayOrder.Sort((a, b) =>
             {
-                float da = Vector2.Distance(new Vector2(a.x, a.y), new Vector2(7.5f, 7.5f)) + UnityEngine.Random.Range(-0.45f, 0.45f);
-                float db = Vector2.Distance(new Vector2(b.x, b.y), new Vector2(7.5f, 7.5f)) + UnityEngine.Random.Range(-0.45f, 0.45f);
+                float da = Vector2.Distance(new Vector2(a.x, a.y), new Vector2(7.5f, 7.5f)) + noise[a];
+                float db = Vector2.Distance(new Vector2(b.x, b.y), new Vector2(7.5f, 7.5f)) + noise[b];
                 return da.CompareTo(db);
             });
         }
