@@ -105,7 +105,7 @@ namespace CyberGrindRoulette
         public static float ShockwaveCooldown = 0f;
         public static bool IsShockwaveActive = false;
 
-        // --- ArenaDecay Symbiotic State ---
+        // --- ArenaDecay State ---
         public static bool DecayInitialized = false;
         public static bool StaticMeshHiddenForDecay = false;
         public static float TotalWavePower = 0f;
@@ -205,9 +205,7 @@ namespace CyberGrindRoulette
             }
         }
 
-        // ==========================================
-        // === ADVANCED NOVELTY DECK ALGORITHM ===
-        // ==========================================
+        // --- Modifier Deck ---
 
         // Refills and shuffles deck when empty
         private static void RefillDeck()
@@ -686,7 +684,7 @@ namespace CyberGrindRoulette
             // nextWave 5, which is replaced, and play resumes at 6.
             PendingStartWave = nextWave + 1;
 
-            // 1. Backup current run progress metrics and novelty decks
+            // Back up the run progress and the deck.
             SavedWavesPlayedInRun = WavesPlayedInRun + 1;
             SavedHardModeActive = HardModeActive;
             SavedPlayedModifiers.Clear();
@@ -696,16 +694,16 @@ namespace CyberGrindRoulette
             SavedModifierDeck.Clear();
             for (int i = 0; i < ModifierDeck.Count; i++) SavedModifierDeck.Add(ModifierDeck[i]);
 
-            // 2. Set detour attributes
+            // Set the detour's attributes.
             CurrentDetourStageTitle = stageTitle;
             CurrentDetourLevelScene = selectedScene;
             CurrentDetourLevelDisplay = selectedScene.ToUpper();
             IsInLayerDetour = true;
 
-            // 3. Clear visual wave modifiers
+            // Clear the wave's effects.
             ResetWaveEffectsOnly();
 
-            // 4. Load the detour level
+            // Load the detour level.
             SceneHelper.LoadScene(selectedScene, false);
             return true;
         }
