@@ -791,8 +791,8 @@ namespace CyberGrindRoulette
             }
         }
 
-        // Helper method to extract modifier activation logic & info
-        private static void GetModifierInfo(WaveModifier mod, EndlessGrid grid, out string title, out string desc)
+        // Applies the modifier's effect and gives its HUD title and description.
+        private static void ApplyModifier(WaveModifier mod, EndlessGrid grid, out string title, out string desc)
         {
             title = "";
             desc = "";
@@ -922,9 +922,9 @@ namespace CyberGrindRoulette
                 // mode.
                 PlayedModifiersInRun.Add(chosen);
 
-                // GetModifierInfo also applies the modifier's effect, so it must run exactly once
-                // per chosen modifier.
-                GetModifierInfo(chosen, grid, out string t, out string d);
+                // ApplyModifier applies the modifier's effect, so it must run exactly once per
+                // chosen modifier.
+                ApplyModifier(chosen, grid, out string t, out string d);
                 titles.Add(t);
                 descriptions.Add(d);
             }

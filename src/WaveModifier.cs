@@ -2,7 +2,7 @@ namespace CyberGrindRoulette
 {
     /// <summary>
     /// The twelve modifiers run from 1 to RouletteManager.TotalModifiersCount, in the order
-    /// GetModifierInfo lists them; None is no modifier.
+    /// ApplyModifier lists them; None is no modifier.
     /// </summary>
     public enum WaveModifier
     {
