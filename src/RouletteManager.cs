@@ -532,10 +532,10 @@ namespace CyberGrindRoulette
                         if (cube != null)
                         {
                             int id = cube.GetInstanceID();
-                            if (SavedCubeHeights.TryGetValue(id, out float oy))
+                            if (SavedCubeHeights.TryGetValue(id, out float savedY))
                             {
                                 Vector3 pos = cube.transform.position;
-                                cube.transform.position = new Vector3(pos.x, oy, pos.z);
+                                cube.transform.position = new Vector3(pos.x, savedY, pos.z);
                             }
                         }
                     }
@@ -1035,11 +1035,11 @@ namespace CyberGrindRoulette
                         // Fraction of the starting power already killed, clamped to 0..1. Example:
                         // baseline 40, live 10 gives 0.75, so floor(230 * 0.75) = 172 tiles
                         // collapsed.
-                        float lifeMultiplier = Mathf.Clamp01(1.0f - (currentSum / TotalWavePower));
+                        float killedFraction = Mathf.Clamp01(1.0f - (currentSum / TotalWavePower));
                         // floor(256 * 0.9) = 230, so the last 26 entries of DecayOrder, the
                         // outermost tiles, never collapse.
                         int totalBlocks = Mathf.FloorToInt(16 * 16 * 0.9f); // 230 blocks
-                        int targetCollapsed = Mathf.FloorToInt(totalBlocks * lifeMultiplier);
+                        int targetCollapsed = Mathf.FloorToInt(totalBlocks * killedFraction);
 
                         if (targetCollapsed > CollapsedBlocksCount)
                         {
@@ -1133,11 +1133,11 @@ namespace CyberGrindRoulette
                 // Inactive and asset objects are included, so a projectile type that is loaded but
                 // not in the scene can still serve as the prefab. It is cached for later waves.
                 BlackHoleProjectile[] loaded = Resources.FindObjectsOfTypeAll<BlackHoleProjectile>();
-                foreach (var l in loaded)
+                foreach (var projectile in loaded)
                 {
-                    if (l != null && l.gameObject != null)
+                    if (projectile != null && projectile.gameObject != null)
                     {
-                        CachedBlackHolePrefab = l.gameObject;
+                        CachedBlackHolePrefab = projectile.gameObject;
                         break;
                     }
                 }
